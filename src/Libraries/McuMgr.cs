@@ -1,5 +1,6 @@
 using Avalonia.Platform.Storage;
 using System;
+using System.Collections.Generic;
 using System.Formats.Cbor;
 using System.IO;
 using System.IO.Ports;
@@ -367,6 +368,89 @@ namespace ProtonUpdater.Libraries
                 // Any failure, cancellation included, is rethrown with the file name, and the
                 // inner exception is not kept.
                 throw new InvalidOperationException("Failed to program file: " + file.Name);
+            }
+            finally
+            {
+                if (openingComPort)
+                {
+                    comPort.Close();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads the image state of the device: the version that each image holds in slot 0.
+        /// </summary>
+        /// <param name="comPort">The com port the device is connected to.</param>
+        /// <returns>Provides a <see cref="Task" /> whose result maps each image number to the version in its slot 0.</returns>
+        /// <exception cref="TimeoutException">Thrown when the device does not answer within a second.</exception>
+        /// <exception cref="InvalidDataException">Thrown when the response is no image state response.</exception>
+        public async Task<Dictionary<byte, string>> ReadImageStateAsync(SerialPort comPort)
+        {
+            var openingComPort = false;
+            try
+            {
+                comPort.ReadTimeout = 1000;
+                if (!comPort.IsOpen)
+                {
+                    comPort.Open();
+                    openingComPort = true;
+                }
+
+                var sequenceID = GetNextSequenceID();
+                // The payload is an empty CBOR map.
+                var request = BuildRequest(SMPOp.SMP_OP_READ, SMPGroup.SMP_GROUP_ID_IMAGE, SMPIdImage.SMP_ID_IMAGE_STATE, [0xA0], sequenceID);
+                await SendRequestAsync(comPort, request, CancellationToken.None);
+                var (header, payload) = ReceiveResponse(comPort);
+                if (header.Op != SMPOp.SMP_OP_READ_RSP || header.Group != SMPGroup.SMP_GROUP_ID_IMAGE ||
+                    header.SequenceID != sequenceID || header.Id != SMPIdImage.SMP_ID_IMAGE_STATE)
+                {
+                    throw new InvalidDataException("Response header has unexpeted content");
+                }
+
+                var versions = new Dictionary<byte, string>();
+                var reader = new CborReader(payload, CborConformanceMode.Strict, false);
+                reader.ReadStartMap();
+                while (reader.PeekState() != CborReaderState.EndMap)
+                {
+                    // Other top-level keys, such as "splitStatus", are skipped.
+                    if (reader.ReadTextString() != "images")
+                    {
+                        reader.SkipValue();
+                        continue;
+                    }
+
+                    reader.ReadStartArray();
+                    while (reader.PeekState() != CborReaderState.EndArray)
+                    {
+                        // An image without "image" key is image 0.
+                        byte image = 0;
+                        uint slot = 0;
+                        string? version = null;
+                        reader.ReadStartMap();
+                        while (reader.PeekState() != CborReaderState.EndMap)
+                        {
+                            switch (reader.ReadTextString())
+                            {
+                                case "image": image = (byte)reader.ReadUInt32(); break;
+                                case "slot": slot = reader.ReadUInt32(); break;
+                                case "version": version = reader.ReadTextString(); break;
+                                default: reader.SkipValue(); break;
+                            }
+                        }
+
+                        reader.ReadEndMap();
+                        if (slot == 0 && version is not null)
+                        {
+                            versions[image] = version;
+                        }
+                    }
+
+                    reader.ReadEndArray();
+                }
+
+                reader.ReadEndMap();
+                return versions;
             }
             finally
             {
