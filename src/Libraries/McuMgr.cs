@@ -263,8 +263,10 @@ namespace ProtonUpdater.Libraries
                 var hash = _hashGenerator.ComputeHash(stream);
                 stream.Seek(0, SeekOrigin.Begin);
                 uint offset = 0;
-                while (!token.IsCancellationRequested)
+                while (true)
                 {
+                    // A cancellation between chunks ends the upload as failed, not as done.
+                    token.ThrowIfCancellationRequested();
                     var sequenceID = GetNextSequenceID();
                     Memory<byte> fileChunk = new byte[chunkSize];
                     var bytesRead = await stream.ReadAsync(fileChunk, token);
@@ -323,20 +325,23 @@ namespace ProtonUpdater.Libraries
                     reader.ReadStartMap();
                     uint? returnCode = null;
                     uint? returnOffset = null;
-                    // Reads keys until both rc and off are known; an "off" key alone counts as
-                    // success with rc 0.
-                    while (!returnCode.HasValue || !returnOffset.HasValue)
+                    // Reads every key of the map and skips unknown ones, such as "match"; an "off"
+                    // key without "rc" counts as success with rc 0.
+                    while (reader.PeekState() != CborReaderState.EndMap)
                     {
                         var key = reader.ReadTextString();
                         if (key == "rc")
                         {
                             returnCode = reader.ReadUInt32();
                         }
-
-                        if (key == "off")
+                        else if (key == "off")
                         {
                             returnOffset = reader.ReadUInt32();
-                            returnCode = 0;
+                            returnCode ??= 0;
+                        }
+                        else
+                        {
+                            reader.SkipValue();
                         }
                     }
 

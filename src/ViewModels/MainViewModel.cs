@@ -222,7 +222,7 @@ public partial class MainViewModel : ViewModelBase
             error = e.Message;
         }
 
-        // The upload can return without an exception when it is cancelled between two chunks.
+        // A cancelled upload fails with the file's name, so a cancelled token tells an abort apart.
         Status = token.IsCancellationRequested ? "Update aborted." : error is null ? "Update finished." : "Update failed: " + error;
         TimeRemaining = "";
         CanAbort = false;

@@ -109,7 +109,8 @@ public class MainViewModelTests
     public async Task AbortStopsTheUploadAndSendsNoFurtherFile()
     {
         using var device = new Device(["0=1.0.0", "1=2.1.0"]);
-        var viewModel = await ScannedWithFolder(new FolderService(Device.Folder(("proton_0.bin", 1, 1, 0, 0, 400000), ("proton_1.bin", 2, 2, 0, 0, 100))));
+        var folder = Device.Folder(("proton_0.bin", 1, 1, 0, 0, 400000), ("proton_1.bin", 2, 2, 0, 0, 100));
+        var viewModel = await ScannedWithFolder(new FolderService(folder));
         viewModel.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(viewModel.TaskProgress) && viewModel.TaskProgress > 0)
@@ -124,6 +125,11 @@ public class MainViewModelTests
 
         await viewModel.ScanDevicesCommand.ExecuteAsync(null);
         Assert.Equal(Firmware, viewModel.CurrentFirmware);
+
+        // An upload that is cancelled before its next chunk fails instead of returning as done.
+        var file = await new Window().StorageProvider.TryGetFileFromPathAsync(Path.Combine(folder, "proton_1.bin"));
+        using var port = new SerialPort(Device.Port, 115200);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new McuMgr().UploadImageAsync(1, file!, port, null, new CancellationToken(true)));
     }
 
     [AvaloniaFact]
