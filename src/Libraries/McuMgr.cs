@@ -87,11 +87,11 @@ namespace ProtonUpdater.Libraries
         {
             // Entry count of the definite-length map: image, data and off always appear, plus one
             // for each optional field given; e.g. len and sha set gives 5.
-            var flags = 3 + (len.HasValue ? 1 : 0) + (sha is null ? 0 : 1) + (upgrade.HasValue ? 1 : 0);
+            var entryCount = 3 + (len.HasValue ? 1 : 0) + (sha is null ? 0 : 1) + (upgrade.HasValue ? 1 : 0);
             // Strict mode requires the map size written up front to match the entries actually
             // written.
             CborWriter writer = new(CborConformanceMode.Strict, false, false);
-            writer.WriteStartMap(flags);
+            writer.WriteStartMap(entryCount);
             writer.WriteTextString("image");
             writer.WriteUInt32(image);
             writer.WriteTextString("data");
