@@ -152,7 +152,7 @@ namespace ProtonUpdater.Libraries
             comPort.DiscardOutBuffer();
             var bufferString = Convert.ToBase64String(buffer);
             // Each serial line carries at most 124 Base64 characters after its 2-byte descriptor.
-            var chunkSize = 124;
+            var lineLength = 124;
             var bufferStringBytes = Encoding.ASCII.GetBytes(bufferString);
             var index = 0;
             while (index < bufferStringBytes.Length)
@@ -163,12 +163,12 @@ namespace ProtonUpdater.Libraries
                 var descriptorBytes = new byte[] { (byte)(descriptor >> 8), (byte)(descriptor & 0xFF) };
                 // Shrinks only on the final line; since it is the last pass, the smaller value
                 // never affects a later line.
-                chunkSize = Math.Min(chunkSize, bufferStringBytes.Length - index);
+                lineLength = Math.Min(lineLength, bufferStringBytes.Length - index);
                 comPort.Write(descriptorBytes, 0, descriptorBytes.Length);
-                await comPort.BaseStream.WriteAsync(bufferStringBytes.AsMemory(index, chunkSize), token);
+                await comPort.BaseStream.WriteAsync(bufferStringBytes.AsMemory(index, lineLength), token);
                 // Each line is terminated by a newline, which the receiver uses to split lines.
                 comPort.Write("\n");
-                index += chunkSize;
+                index += lineLength;
             }
         }
 
