@@ -506,19 +506,19 @@ namespace ProtonUpdater.Libraries
                 Flags = reader.ReadByte();
                 // Multi-byte fields arrive big-endian and are converted to host order.
                 Length = (ushort)IPAddress.NetworkToHostOrder((short)reader.ReadUInt16());
-                Group = (SMPGroup)(ushort)IPAddress.NetworkToHostOrder((short)reader.ReadUInt16());
+                Group = (SMPGroup)IPAddress.NetworkToHostOrder((short)reader.ReadUInt16());
                 SequenceID = reader.ReadByte();
                 Id = (SMPIdImage)reader.ReadByte();
             }
 
             public byte[] Serialize()
             {
-                MemoryStream stream = new(8);
+                MemoryStream stream = new(Size);
                 BinaryWriter writer = new(stream);
                 writer.Write((byte)Op);
                 writer.Write(Flags);
                 writer.Write((ushort)IPAddress.HostToNetworkOrder((short)Length));
-                writer.Write((ushort)IPAddress.HostToNetworkOrder((short)(ushort)Group));
+                writer.Write((ushort)IPAddress.HostToNetworkOrder((short)Group));
                 writer.Write(SequenceID);
                 writer.Write((byte)Id);
                 return stream.ToArray();
