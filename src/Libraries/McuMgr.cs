@@ -172,7 +172,7 @@ namespace ProtonUpdater.Libraries
             }
         }
 
-        private static (SMPHeader, byte[]) ReceiveResponse(SerialPort comPort)
+        private static (SMPHeader Header, byte[] Payload) ReceiveResponse(SerialPort comPort)
         {
             byte[]? response = null;
             var dataReceived = 0;
@@ -297,11 +297,11 @@ namespace ProtonUpdater.Libraries
                         {
                             await SendRequestAsync(comPort, request, token);
                             var response = ReceiveResponse(comPort);
-                            payload = response.Item2;
-                            if (response.Item1.Op != SMPOp.SMP_OP_WRITE_RSP || response.Item1.Flags != 0 ||
-                                response.Item1.Group != SMPGroup.SMP_GROUP_ID_IMAGE ||
-                                response.Item1.SequenceID != sequenceID ||
-                                response.Item1.Id != SMPIdImage.SMP_ID_IMAGE_UPLOAD)
+                            payload = response.Payload;
+                            if (response.Header.Op != SMPOp.SMP_OP_WRITE_RSP || response.Header.Flags != 0 ||
+                                response.Header.Group != SMPGroup.SMP_GROUP_ID_IMAGE ||
+                                response.Header.SequenceID != sequenceID ||
+                                response.Header.Id != SMPIdImage.SMP_ID_IMAGE_UPLOAD)
                             {
                                 throw new InvalidDataException("Response header has unexpeted content");
                             }
