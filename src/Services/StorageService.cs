@@ -18,19 +18,19 @@ public class StorageService : IStorageService
 
     public async Task<IStorageFolder?> OpenFolderDialogAsync(IStorageFolder? startLocation = null)
     {
-        var folder = await _target!.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        var folders = await _target.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = "Open Folder",
             SuggestedStartLocation = startLocation,
         });
         // The picker returns an empty list when the user cancels; that case maps to null, and only
         // the first selected folder is used.
-        return folder.Count >= 1 ? folder[0] : null;
+        return folders.Count >= 1 ? folders[0] : null;
     }
 
-    public async Task<IStorageFolder?> OpenFolderFromPathAsync(string path)
+    public async Task<IStorageFolder?> OpenFolderFromPathAsync(string folderPath)
     {
         // Resolves to null rather than throwing when the provider cannot map the path to a folder.
-        return await _target!.StorageProvider.TryGetFolderFromPathAsync(path);
+        return await _target.StorageProvider.TryGetFolderFromPathAsync(folderPath);
     }
 }
