@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using ProtonUpdater.ViewModels;
-using static ProtonUpdater.Views.MainView;
 
 namespace ProtonUpdater.Views;
 
